@@ -1,0 +1,911 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Windows.Forms;
+
+internal unsafe partial class Module1
+{
+private const int DatagramBufferOffset = 24;
+private const int DatagramBufferSizeOffset = 28;
+private const int DatagramStreamOffset = 69284;
+private const int PolygonCountOffset = 4;
+private const int PolygonPointsOffset = 8;
+private const int PointSize = 12;
+private const int GsfStatusOffset = 0;
+private const int GsfRecordsOffset = 8;
+private const int GsfDataIdOffset = 3240;
+private const int GsfHandleOffset = 3824;
+private const int GsfBufferOffset = 3828;
+private const int GsfBufferSize = 64000;
+private const int BeamCapacityOffset = 67828;
+private const int BeamFlagsOffset = 756;
+private const int BeamCountOffset = 136;
+private const int ScaleFlagsOffset = 208;
+
+private static readonly int[] DatagramBufferOffsets = { 68528, 68560, 68556, 68552, 68544, 68, 124, 176, 180, 69276, 69272, 232, 68448, 68488, 68376, 68408, 24 };
+private static readonly int[] BeamBufferOffsets = { 704, 708, 716, 764, 696, 720, 756, 732, 712 };
+private static readonly int[] ClearedReaderFields = { 3240, 3252, 3248, 3220, 3236, 3232, 3224, 3228, 696, 704, 744, 708, 748, 716, 764, 756, 1160, 700, 712, 720, 724, 728, 732, 760, 752, 768, 772, 736, 740, 1348, 1352, 67836, 67828, 67832, 67840 };
+
+[DllImport("",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="")]
+[SuppressUnmanagedCodeSecurity]
+public static extern unsafe void NativeDelete(void* p0);
+[DllImport("",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="")]
+[SuppressUnmanagedCodeSecurity]
+public static extern unsafe void* NativeNew(uint p0);
+[DllImport("",CallingConvention=CallingConvention.ThisCall,SetLastError=true,EntryPoint="")]
+[SuppressUnmanagedCodeSecurity]
+public static extern unsafe NativeInterop.bf* StreamRead(NativeInterop.bf* p0,sbyte* p1,int p2);
+[DllImport("",CallingConvention=CallingConvention.ThisCall,SetLastError=true,EntryPoint="")]
+[SuppressUnmanagedCodeSecurity]
+public static extern unsafe void StreamClose(NativeInterop.ca* p0);
+[DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="malloc")]
+public static extern unsafe void* malloc(uint Size);
+[DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="free")]
+public static extern unsafe void free(void* p0);
+[DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="realloc")]
+public static extern unsafe void* realloc(void* p0,uint p1);
+[DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="_gmtime64")]
+public static extern unsafe TimeStruct* _gmtime64(long* p0);
+[DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="_mktime64")]
+public static extern unsafe long _mktime64(TimeStruct* p0);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="abs")]
+public static extern int abs(int a);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="fabs")]
+public static extern double fabs(double a);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="strncpy")]
+public static extern unsafe sbyte* strncpy(sbyte* p0,sbyte* p1,uint p2);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="acos")]
+public static extern double acos(double p0);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="asin")]
+public static extern double asin(double p0);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="atan")]
+public static extern double atan(double p0);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="atan2")]
+public static extern double atan2(double p0,double p1);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="cos")]
+public static extern double cos(double p0);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="sin")]
+public static extern double sin(double p0);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="tan")]
+public static extern double tan(double p0);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="log10")]
+public static extern double log10(double p0);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="pow")]
+public static extern double pow(double p0,double p1);
+[DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="sqrt")]
+public static extern double sqrt(double p0);
+[DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfWrite")]
+public static extern unsafe int gsfWrite(int a,t_gsfDataID* b,t_gsfRecords* c);
+[DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfSeek")]
+public static extern int gsfSeek(int a,int b);
+[DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfRead")]
+public static extern unsafe int gsfRead(int a,int b,t_gsfDataID* c,t_gsfRecords* d,byte* e,int f);
+[DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfClose")]
+public static extern int gsfClose(int a);
+[DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfGetNumberRecords")]
+public static extern int gsfGetNumberRecords(int a,int b);
+[DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfOpen")]
+public static extern unsafe int gsfOpen(sbyte* a,int b,int* c);
+
+private static byte* At(void* owner, int offset)
+{
+return (byte*)owner + offset;
+}
+private static int* IntAt(void* owner, int offset)
+{
+return (int*)At(owner, offset);
+}
+private static double* DoubleAt(void* owner, int offset)
+{
+return (double*)At(owner, offset);
+}
+private static void* GetPointer(void* owner, int offset)
+{
+return (void*)*IntAt(owner, offset);
+}
+private static void SetPointer(void* owner, int offset, void* value)
+{
+*IntAt(owner, offset) = (int)value;
+}
+private static uint DoubleArrayBytes(uint count)
+{
+// Eight bytes per double; counts above 536870911 would overflow 32 bits, so they return
+// uint.MaxValue instead of a wrapped size.
+return count <= 536870911u ? count << 3 : uint.MaxValue;
+}
+
+internal static double abs(double value)
+{
+return Math.Abs(value);
+}
+internal static TimeStruct* gmtime(long* time)
+{
+return _gmtime64(time);
+}
+internal static long mktime(TimeStruct* value)
+{
+return _mktime64(value);
+}
+internal static Ellipsoid* InitEllipsoid(Ellipsoid* ellipsoid, int Id, sbyte* name, double radius, double ecc)
+{
+*IntAt(ellipsoid, 0) = Id;
+SetPointer(ellipsoid, 4, name);
+*DoubleAt(ellipsoid, 8) = radius;
+*DoubleAt(ellipsoid, 16) = ecc;
+return ellipsoid;
+}
+[STAThread]
+internal static int main(string[] args)
+{
+Application.EnableVisualStyles();
+Application.SetCompatibleTextRenderingDefault(false);
+Application.Run(new BackTool.Form1());
+return 0;
+}
+
+internal static void CloseDatagramStream(datagram* dg)
+{
+StreamClose((NativeInterop.ca*)GetPointer(dg, DatagramStreamOffset));
+}
+internal static void FreeDatagram(datagram* dg)
+{
+foreach (int offset in DatagramBufferOffsets)
+{
+void* buffer = GetPointer(dg, offset);
+if (buffer != null)
+{
+NativeDelete(buffer);
+}
+}
+}
+internal static void FinishDatagram(datagram* dg)
+{
+}
+internal static sbyte* ReadChars(datagram* dg, int length)
+{
+return (sbyte*)ReadBytes(dg, length);
+}
+internal static byte* ReadBytes(datagram* dg, int length)
+{
+// The buffer only grows: a shorter read reuses the existing block, so the returned pointer may
+// hold old bytes past length.
+if (length > *IntAt(dg, DatagramBufferSizeOffset))
+{
+NativeDelete(GetPointer(dg, DatagramBufferOffset));
+SetPointer(dg, DatagramBufferOffset, NativeNew((uint)length));
+*IntAt(dg, DatagramBufferSizeOffset) = length;
+}
+byte* buffer = (byte*)GetPointer(dg, DatagramBufferOffset);
+// The returned buffer is shared and is overwritten by the next read, so callers must copy any data
+// they keep.
+StreamRead((NativeInterop.bf*)GetPointer(dg, DatagramStreamOffset), (sbyte*)buffer, length);
+return buffer;
+}
+internal static bool DatagramHasError(datagram* dg)
+{
+return false;
+}
+internal static void ReverseBytes(datagram* dg, byte* data, int length)
+{
+for (int front = 0, back = length - 1; front < back; front++, back--)
+{
+byte value = data[front];
+data[front] = data[back];
+data[back] = value;
+}
+}
+
+internal static int bisection(int* x, int nx, int xi)
+{
+int low = 0;
+int high = nx - 1;
+int iteration = 0;
+while (high - low > 1)
+{
+iteration++;
+// Interpolation search: the guess is where xi would sit if the x values were evenly spaced; x must
+// be ascending with x[high] != x[low].
+double estimate = (double)(xi - x[low]) * (double)(high - low) / (x[high] - x[low]) + low;
+int mid;
+// After six guesses the step is averaged with the midpoint so that skewed data still narrows the
+// range.
+if (iteration > 6)
+{
+mid = (int)((estimate + (high + low) * 0.5) * 0.5);
+}
+else
+{
+mid = (int)estimate;
+}
+if (xi > x[mid])
+{
+low = mid;
+if (x[mid + 1] >= xi)
+{
+break;
+}
+}
+else
+{
+high = mid;
+if (x[mid - 1] <= xi)
+{
+low = mid - 1;
+break;
+}
+}
+}
+// Returns the index low such that x[low] < xi <= x[low+1], the left end of the bracketing
+// interval.
+return low;
+}
+internal static int linear_interpolate(int* x, int* y, int i, int ri)
+{
+// Equal x values would divide by zero, so the left y is returned instead.
+if (x[i + 1] == x[i])
+{
+return y[i];
+}
+// Integer math truncates. Example: y from 10 to 20 over x 0..3 at ri=1 gives 10*1/3 + 10 = 13.
+return (y[i + 1] - y[i]) * (ri - x[i]) / (x[i + 1] - x[i]) + y[i];
+}
+
+internal static void SwapBytes(byte* left, byte* right)
+{
+byte value = *left;
+*left = *right;
+*right = value;
+}
+internal static float acosf(float value)
+{
+return (float)Math.Acos(value);
+}
+internal static float atan2f(float y, float x)
+{
+return (float)Math.Atan2(y, x);
+}
+internal static float sqrtf(float value)
+{
+return (float)Math.Sqrt(value);
+}
+internal static float acos(float value)
+{
+return (float)Math.Acos(value);
+}
+internal static float atan2(float y, float x)
+{
+return (float)Math.Atan2(y, x);
+}
+internal static float sqrt(float value)
+{
+return (float)Math.Sqrt(value);
+}
+
+internal static C3Point* InitPoint(C3Point* point)
+{
+return point;
+}
+internal static C3Point* InitPoint(C3Point* point, double x, double y, double z)
+{
+float* v = (float*)point;
+v[0] = (float)x;
+v[1] = (float)y;
+v[2] = (float)z;
+return point;
+}
+internal static float LengthSquared(C3Point* point)
+{
+float* v = (float*)point;
+double x = v[0];
+double y = v[1];
+double z = v[2];
+return (float)(x * x + y * y + z * z);
+}
+internal static float Length(C3Point* point)
+{
+float* v = (float*)point;
+double x = v[0];
+double y = v[1];
+double z = v[2];
+return (float)Math.Sqrt((float)(x * x + y * y + z * z));
+}
+internal static void Scale(C3Point* point, float factor)
+{
+float* v = (float*)point;
+v[0] = (float)((double)v[0] * factor);
+v[1] = (float)((double)v[1] * factor);
+v[2] = (float)((double)v[2] * factor);
+}
+internal static void AssignPoint(C3Point* point, C3Point* P)
+{
+float* v = (float*)point;
+float* source = (float*)P;
+v[0] = source[0];
+v[1] = source[1];
+v[2] = source[2];
+}
+internal static C3Point* MultiplyPoint(C3Point* point, C3Point* result, float f)
+{
+float* v = (float*)point;
+float* r = (float*)result;
+r[0] = (float)((double)v[0] * f);
+r[1] = (float)((double)v[1] * f);
+r[2] = (float)((double)v[2] * f);
+return result;
+}
+internal static C3Point* DividePoint(C3Point* point, C3Point* result, float f)
+{
+float* v = (float*)point;
+float* r = (float*)result;
+r[0] = (float)((double)v[0] / f);
+r[1] = (float)((double)v[1] / f);
+r[2] = (float)((double)v[2] / f);
+return result;
+}
+internal static bool PointsEqual(C3Point* point, C3Point* P)
+{
+float* v = (float*)point;
+float* other = (float*)P;
+for (int axis = 0; axis < 3; axis++)
+{
+// Points count as equal when every axis differs by at most 0.001.
+float difference = (float)Math.Abs((double)v[axis] - other[axis]);
+if (difference > 0.001f)
+{
+return false;
+}
+}
+return true;
+}
+internal static void Normalize(C3Point* point)
+{
+float* v = (float*)point;
+double x = v[0];
+double y = v[1];
+double z = v[2];
+float length = (float)Math.Sqrt((float)(x * x + y * y + z * z));
+// A zero-length vector is left unchanged instead of dividing by zero.
+if (length != 0f)
+{
+float inverse = (float)(1.0 / length);
+v[0] = (float)((double)v[0] * inverse);
+v[1] = (float)((double)v[1] * inverse);
+v[2] = (float)((double)v[2] * inverse);
+}
+}
+internal static void SetPoint(C3Point* point, double x, double y, double z)
+{
+float* v = (float*)point;
+v[0] = (float)x;
+v[1] = (float)y;
+v[2] = (float)z;
+}
+
+internal static int PointCount(CPolygon* polygon)
+{
+return *IntAt(polygon, PolygonCountOffset);
+}
+internal static C3Point* PointAt(CPolygon* polygon, int index)
+{
+return (C3Point*)((byte*)GetPointer(polygon, PolygonPointsOffset) + index * PointSize);
+}
+internal static C3Point* PointAtReadOnly(CPolygon* polygon, int index)
+{
+return (C3Point*)((byte*)GetPointer(polygon, PolygonPointsOffset) + index * PointSize);
+}
+internal static C3Point* GetClosestPoint2D(C3Point* result, C3Point* start, C3Point* end, C3Point* P)
+{
+float* r = (float*)result;
+float* s = (float*)start;
+float* e = (float*)end;
+float* p = (float*)P;
+if ((float)Math.Abs((double)s[0] - e[0]) < 0.001f)
+{
+r[0] = s[0];
+r[1] = p[1];
+r[2] = s[2];
+return result;
+}
+// A horizontal segment keeps the start y and the point's x.
+if ((float)Math.Abs((double)e[1] - s[1]) < 0.001f)
+{
+r[0] = p[0];
+r[1] = s[1];
+r[2] = s[2];
+return result;
+}
+float slope = (float)(((double)e[1] - s[1]) / ((double)e[0] - s[0]));
+float intercept = (float)(s[1] - (double)s[0] * slope);
+double slopeValue = slope;
+// Foot of the perpendicular on the line y = slope*x + intercept; z is always taken from the
+// segment start.
+float x = (float)(((double)p[1] - intercept + (double)p[0] / slope) * (slopeValue / (slopeValue * slopeValue + 1.0)));
+r[0] = x;
+r[1] = (float)((double)x * slope + intercept);
+r[2] = s[2];
+return result;
+}
+internal static bool Xor(bool x, bool y)
+{
+// Negating both inputs leaves the result the same as x ^ y.
+return !x ^ !y;
+}
+internal static bool IntersectProp(C3Point a, C3Point b, C3Point c, C3Point d)
+{
+// Any collinear triple rules out a proper crossing; touching cases are handled by Between in
+// Intersect.
+if (Colinear(a, b, c) || Colinear(a, b, d) || Colinear(c, d, a) || Colinear(c, d, b))
+{
+return false;
+}
+return Xor(Left(a, b, c), Left(a, b, d)) && Xor(Left(c, d, a), Left(c, d, b));
+}
+internal static bool Intersect(C3Point a, C3Point b, C3Point c, C3Point d)
+{
+if (IntersectProp(a, b, c, d))
+{
+return true;
+}
+return Between(a, b, c) || Between(a, b, d) || Between(c, d, a) || Between(c, d, b);
+}
+internal static void AssignPolygon(CPolygon* polygon, CPolygon* P)
+{
+if (polygon != P)
+{
+ResizePolygon(polygon, *IntAt(P, PolygonCountOffset));
+for (int i = 0; i < *IntAt(polygon, PolygonCountOffset); i++)
+{
+AssignPoint(PointAt(polygon, i), PointAt(P, i));
+}
+}
+}
+internal static bool ResizePolygon(CPolygon* polygon, int count)
+{
+void* points = GetPointer(polygon, PolygonPointsOffset);
+// A zero count frees the points and leaves the polygon empty.
+if (count == 0)
+{
+if (points != null)
+{
+free(points);
+}
+SetPointer(polygon, PolygonPointsOffset, null);
+*IntAt(polygon, PolygonCountOffset) = 0;
+return true;
+}
+if (points == null)
+{
+// A failed malloc stores a null block and a zero count, so the polygon stays empty and consistent.
+void* block = malloc((uint)(count * PointSize));
+SetPointer(polygon, PolygonPointsOffset, block);
+if (block == null)
+{
+*IntAt(polygon, PolygonCountOffset) = 0;
+return false;
+}
+*IntAt(polygon, PolygonCountOffset) = count;
+return true;
+}
+void* resized = realloc(points, (uint)(count * PointSize));
+// A failed realloc leaves the old block and count untouched.
+if (resized == null)
+{
+return false;
+}
+SetPointer(polygon, PolygonPointsOffset, resized);
+*IntAt(polygon, PolygonCountOffset) = count;
+return true;
+}
+internal static bool TrimPolygon(CPolygon* polygon, int first, int last)
+{
+if (first == 0)
+{
+return ResizePolygon(polygon, last + 1);
+}
+// When first <= last the range is kept by resizing to last+1 and removing the points before first;
+// otherwise the points from last up to first are removed.
+if (first <= last)
+{
+ResizePolygon(polygon, last + 1);
+for (int i = 0; i < first; i++)
+{
+sz(polygon, i);
+}
+return ResizePolygon(polygon, *IntAt(polygon, PolygonCountOffset));
+}
+for (int i = last; i < first; i++)
+{
+sz(polygon, i);
+}
+return ResizePolygon(polygon, *IntAt(polygon, PolygonCountOffset));
+}
+internal static bool ClosePolygon(CPolygon* polygon)
+{
+if (!su(polygon))
+{
+// Appends a copy of point 0 so that the last point equals the first.
+if (!ResizePolygon(polygon, *IntAt(polygon, PolygonCountOffset) + 1))
+{
+return false;
+}
+AssignPoint(PointAt(polygon, *IntAt(polygon, PolygonCountOffset) - 1), PointAt(polygon, 0));
+}
+return true;
+}
+internal static int IndexDistance(CPolygon* polygon, int Point1, int Point2)
+{
+if (!su(polygon))
+{
+return Point2 - Point1;
+}
+int direct = Math.Abs(Point2 - Point1);
+// On a closed polygon the last point repeats the first, so the way around spans count-1 steps.
+int around = Math.Abs(*IntAt(polygon, PolygonCountOffset) - direct - 1);
+return direct < around ? direct : around;
+}
+internal static bool IsDiagonal(CPolygon* polygon, int first, int second)
+{
+return ti(polygon, first, second) && th(polygon, first, second);
+}
+internal static bool IsIndexInRange(CPolygon* polygon, int first, int last, int index)
+{
+if (index < 0 || index >= *IntAt(polygon, PolygonCountOffset))
+{
+return false;
+}
+if (first <= last)
+{
+return index >= first && index <= last;
+}
+// A wrapped range with first > last covers the indices outside the gap from last to first.
+return !(index > last && index < first);
+}
+internal static bool IsIndexInsideRange(CPolygon* polygon, int first, int last, int index)
+{
+if (index < 0 || index >= *IntAt(polygon, PolygonCountOffset))
+{
+return false;
+}
+if (first <= last)
+{
+return index > first && index < last;
+}
+// The inside range excludes both ends, even when it wraps.
+return !(index >= last && index <= first);
+}
+
+internal static double pow(double value, int exponent)
+{
+return IntegerPower(value, exponent);
+}
+internal static double IntegerPower(double value, int exponent)
+{
+// Square and multiply over the bits of the exponent; a negative exponent takes the reciprocal at
+// the end. Example: value 3 with exponent 5 (binary 101) gives 3 * 81 = 243.
+uint remaining = exponent >= 0 ? (uint)exponent : (uint)(-exponent);
+double result = 1.0;
+while (true)
+{
+if ((remaining & 1u) != 0u)
+{
+result = result * value;
+}
+remaining = remaining >> 1;
+if (remaining == 0u)
+{
+break;
+}
+value = value * value;
+}
+return exponent < 0 ? 1.0 / result : result;
+}
+
+internal static GsfReader* InitGsfReader(GsfReader* reader)
+{
+return reader;
+}
+internal static void ReleaseGsfReader(GsfReader* reader)
+{
+}
+internal static void CloseGsf(GsfReader* reader)
+{
+try
+{
+*IntAt(reader, GsfStatusOffset) = gsfClose(*IntAt(reader, GsfHandleOffset));
+}
+catch (ArgumentException)
+{
+}
+}
+internal static void EnsureBeamBuffers(GsfReader* reader, uint count)
+{
+// Buffers are freed only when the capacity is too small; the allocation below then runs only if
+// the 704 buffer is null, so that buffer marks the whole set as present.
+if ((uint)*IntAt(reader, BeamCapacityOffset) < count && GetPointer(reader, 704) != null)
+{
+foreach (int offset in BeamBufferOffsets)
+{
+NativeDelete(GetPointer(reader, offset));
+SetPointer(reader, offset, null);
+}
+}
+if (GetPointer(reader, 704) == null)
+{
+foreach (int offset in BeamBufferOffsets)
+{
+// The flag buffer holds one byte per beam, while the other buffers hold one double per beam.
+uint size = offset == BeamFlagsOffset ? count : DoubleArrayBytes(count);
+SetPointer(reader, offset, NativeNew(size));
+}
+*IntAt(reader, BeamCapacityOffset) = (int)count;
+}
+}
+internal static void DispatchDatagram(GsfReader* reader, datagram* dg)
+{
+// The datagram type is the character stored at byte 8; N and X share one handler, and unknown
+// types are ignored.
+switch ((char)*At(dg, 8))
+{
+case 'D':
+ul(reader, dg);
+break;
+case 'I':
+uj(reader, dg);
+break;
+case 'N':
+case 'X':
+uk(reader, dg);
+break;
+case 'S':
+un(reader, dg);
+break;
+case 'U':
+uo(reader, dg);
+break;
+}
+}
+internal static void ReadRecord(GsfReader* reader)
+{
+*IntAt(reader, GsfStatusOffset) = gsfRead(*IntAt(reader, GsfHandleOffset), 0, (t_gsfDataID*)At(reader, GsfDataIdOffset), (t_gsfRecords*)At(reader, GsfRecordsOffset), At(reader, GsfBufferOffset), GsfBufferSize);
+}
+internal static void ReadRecord(GsfReader* reader, int recordId)
+{
+*IntAt(reader, GsfStatusOffset) = gsfRead(*IntAt(reader, GsfHandleOffset), recordId, (t_gsfDataID*)At(reader, GsfDataIdOffset), (t_gsfRecords*)At(reader, GsfRecordsOffset), At(reader, GsfBufferOffset), GsfBufferSize);
+}
+internal static void ReadRecord(GsfReader* reader, int recordId, int recordNumber)
+{
+*IntAt(reader, 3248) = recordId;
+*IntAt(reader, 3252) = recordNumber;
+*IntAt(reader, GsfStatusOffset) = gsfRead(*IntAt(reader, GsfHandleOffset), recordId, (t_gsfDataID*)At(reader, GsfDataIdOffset), (t_gsfRecords*)At(reader, GsfRecordsOffset), At(reader, GsfBufferOffset), GsfBufferSize);
+}
+internal static void Seek(GsfReader* reader)
+{
+*IntAt(reader, GsfStatusOffset) = gsfSeek(*IntAt(reader, GsfHandleOffset), 1);
+}
+internal static void SeekRepeatedly(GsfReader* reader, int count)
+{
+for (int i = 0; i < count; i++)
+{
+*IntAt(reader, GsfStatusOffset) = gsfSeek(*IntAt(reader, GsfHandleOffset), 3);
+}
+}
+internal static void WriteRecord(GsfReader* reader)
+{
+*IntAt(reader, GsfStatusOffset) = gsfWrite(*IntAt(reader, GsfHandleOffset), (t_gsfDataID*)At(reader, GsfDataIdOffset), (t_gsfRecords*)At(reader, GsfRecordsOffset));
+}
+internal static void ClearReader(GsfReader* reader)
+{
+foreach (int offset in ClearedReaderFields)
+{
+*IntAt(reader, offset) = 0;
+}
+// Twenty scale entries, 24 bytes apart, each with a scale double at 224 and an offset double at
+// 232.
+for (int i = 0; i < 20; i++)
+{
+*DoubleAt(reader, 224 + i * 24) = 0.0;
+*DoubleAt(reader, 232 + i * 24) = 0.0;
+}
+}
+internal static void FinishReader(GsfReader* reader)
+{
+}
+internal static void ComputeScale(GsfReader* reader, double* values, byte* flags, int count, int bits, int centered, double* scale, double* offset)
+{
+int first = 0;
+*scale = 0.0;
+*offset = 0.0;
+// Leading beams flagged 1 are skipped to find the first usable value; when only the last beam is
+// left, scale and offset stay zero.
+if (flags[0] == 1)
+{
+do
+{
+first++;
+if (first == count - 1)
+{
+return;
+}
+}
+while (flags[first] == 1);
+}
+double max = values[first];
+double min = max;
+for (int i = first; i < count; i++)
+{
+// Only beams flagged 0 count toward the range.
+if (flags[i] == 0)
+{
+if (values[i] > max)
+{
+max = values[i];
+}
+if (values[i] < min)
+{
+min = values[i];
+}
+}
+}
+if (min != max)
+{
+*scale = (int)IntegerPower(2.0, bits) / ((max - min) * 1.05);
+if (centered != 0)
+{
+*offset = (max + min) * -0.5;
+}
+else
+{
+*offset = -min;
+}
+}
+// With a flat or missing range the scale is forced to 1 and the offset to -min, so encoding never
+// divides by a zero scale.
+if (*scale < 1e-06)
+{
+*offset = -min;
+*scale = 1.0;
+}
+}
+internal static void ComputeScaleFactors(GsfReader* reader)
+{
+byte* flags = (byte*)GetPointer(reader, BeamFlagsOffset);
+// The beam count is a 16-bit value at this offset, widened to int.
+int beams = *(short*)At(reader, BeamCountOffset);
+*IntAt(reader, ScaleFlagsOffset) = 0;
+ComputeScale(reader, (double*)GetPointer(reader, 696), flags, beams, 16, 0, DoubleAt(reader, 224), DoubleAt(reader, 232));
+*IntAt(reader, ScaleFlagsOffset) += 1;
+ComputeScale(reader, (double*)GetPointer(reader, 704), flags, beams, 16, 1, DoubleAt(reader, 248), DoubleAt(reader, 256));
+*DoubleAt(reader, 272) = 100.0;
+*DoubleAt(reader, 280) = 0.0;
+*IntAt(reader, ScaleFlagsOffset) += 2;
+ComputeScale(reader, (double*)GetPointer(reader, 712), flags, beams, 16, 0, DoubleAt(reader, 296), DoubleAt(reader, 304));
+*DoubleAt(reader, 416) = 1.0;
+*DoubleAt(reader, 424) = 0.0;
+*DoubleAt(reader, 320) = 100.0;
+*DoubleAt(reader, 328) = 0.0;
+*DoubleAt(reader, 632) = 50.0;
+*DoubleAt(reader, 640) = 0.0;
+*IntAt(reader, ScaleFlagsOffset) += 4;
+ComputeScale(reader, (double*)GetPointer(reader, 720), flags, beams, 8, 1, DoubleAt(reader, 344), DoubleAt(reader, 352));
+*IntAt(reader, ScaleFlagsOffset) += 1;
+}
+
+internal static double ConvergenceCorrection(utmconverter* converter, double value, double latitude, double longitude)
+{
+// The correction grows with the sine of the latitude and the distance from the central meridian
+// stored by ComputeZone, and it is kept at offset 80 for later reads.
+double correction = Math.Sin(na * latitude) * (longitude - *DoubleAt(converter, 88));
+*DoubleAt(converter, 80) = correction;
+return value - correction;
+}
+internal static void ComputeZone(utmconverter* converter, double latitude, double longitude)
+{
+double shifted = longitude + 180.0;
+// Folds the longitude into -180..180 before the zone is taken. Example: 190 gives 370 - 360 - 180
+// = -170.
+double lon = shifted - (int)(shifted / 360.0) * 360 - 180.0;
+// Maps the normalized longitude -180..180 onto zones 1..60, six degrees each. Example: lon 4 gives
+// 1 - (int)(184 / -6) = 1 + 30 = 31.
+int zone = 1 - (int)((lon + 180.0) / -6.0);
+*IntAt(converter, 32) = zone;
+*DoubleAt(converter, 88) = zone * 6 - 183;
+// Zone exceptions: the band 56..64 north between 3 and 12 east becomes zone 32, and between 72 and
+// 84 north only the odd zones 31, 33, 35 and 37 are used.
+if (latitude >= 56.0 && latitude < 64.0 && lon >= 3.0 && lon < 12.0)
+{
+*IntAt(converter, 32) = 32;
+}
+if (latitude >= 72.0 && latitude < 84.0)
+{
+if (lon >= 0.0 && lon < 9.0)
+{
+*IntAt(converter, 32) = 31;
+}
+else if (lon >= 9.0 && lon < 21.0)
+{
+*IntAt(converter, 32) = 33;
+}
+else if (lon >= 21.0 && lon < 33.0)
+{
+*IntAt(converter, 32) = 35;
+}
+else if (lon >= 33.0 && lon < 42.0)
+{
+*IntAt(converter, 32) = 37;
+}
+}
+}
+internal static void LatLonToUtm(utmconverter* converter, double latitude, double longitude)
+{
+double radius = *DoubleAt(converter, 48);
+double eccSquared = *DoubleAt(converter, 56);
+double latRad = na * latitude;
+double shifted = longitude + 180.0;
+double lonRad = (shifted - (int)(shifted / 360.0) * 360 - 180.0) * na;
+// A negative zone means none was set, so the zone is computed from the position; a zone already
+// stored is reused even if the point lies in another zone.
+if (*IntAt(converter, 32) < 0)
+{
+ComputeZone(converter, latitude, longitude);
+}
+double eccPrimeSquared = eccSquared / (1.0 - eccSquared);
+double sinLat = Math.Sin(latRad);
+double n = radius / Math.Sqrt(1.0 - sinLat * eccSquared * sinLat);
+double tanLat = Math.Tan(latRad);
+double t = tanLat * tanLat;
+double cosLat = Math.Cos(latRad);
+double c = cosLat * eccPrimeSquared * cosLat;
+// The central meridian is derived from the stored zone, not from the longitude, so a forced zone
+// such as 32 or 33 from ComputeZone shifts a accordingly. Example: zone 31 gives 31*6-183 = 3
+// degrees.
+double a = (lonRad - (*IntAt(converter, 32) * 6 - 183) * na) * cosLat;
+double tSquared = t * t;
+*DoubleAt(converter, 24) = ((5.0 - t * 18.0 + tSquared + c * 72.0 - eccPrimeSquared * 58.0) * a * a * a * a * a / 120.0 + ((1.0 - t + c) * a * a * a / 6.0 + a)) * (n * 0.9996) + 500000.0;
+double ecc3 = eccSquared * 3.0;
+double ecc3Squared = ecc3 * eccSquared;
+double ecc45Cubed = eccSquared * 45.0 * eccSquared * eccSquared * 0.0009765625;
+double northing = (((1.0 - eccSquared * 0.25 - ecc3Squared * 0.015625 - eccSquared * 5.0 * eccSquared * eccSquared * 0.00390625) * latRad
+- Math.Sin(latRad * 2.0) * (ecc3Squared * 0.03125 + ecc3 * 0.125 + ecc45Cubed)
++ Math.Sin(latRad * 4.0) * (ecc45Cubed + eccSquared * 15.0 * eccSquared * 0.00390625)
+- Math.Sin(latRad * 6.0) * (eccSquared * 35.0 * eccSquared * eccSquared / 3072.0)) * radius
++ tanLat * n * ((61.0 - t * 58.0 + tSquared + c * 600.0 - eccPrimeSquared * 330.0) * a * a * a * a * a * a / 720.0
++ ((5.0 - t + c * 9.0 + c * 4.0 * c) * a * a * a * a / 24.0 + a * a * 0.5))) * 0.9996;
+*DoubleAt(converter, 16) = northing;
+// Southern latitudes add a 10,000,000 false northing so northings stay positive; the caller must
+// pass the same hemisphere rule back when converting to latitude/longitude.
+if (latitude < 0.0)
+{
+*DoubleAt(converter, 16) = northing + 1e+07;
+}
+}
+internal static void UtmToLatLon(utmconverter* converter, double easting, double northing, int zone)
+{
+double radius = *DoubleAt(converter, 48);
+double eccSquared = *DoubleAt(converter, 56);
+double oneMinusEcc = 1.0 - eccSquared;
+double root = Math.Sqrt(oneMinusEcc);
+double e1 = (1.0 - root) / (root + 1.0);
+double eccPrimeSquared = eccSquared / oneMinusEcc;
+double mu = northing / 0.9996 / ((1.0 - eccSquared * 0.25 - eccSquared * 3.0 * eccSquared * 0.015625 - eccSquared * 5.0 * eccSquared * eccSquared * 0.00390625) * radius);
+double phi = Math.Sin(mu * 4.0) * (e1 * 21.0 * e1 * 0.0625 - e1 * 55.0 * e1 * e1 * e1 * 0.03125)
++ (Math.Sin(mu * 2.0) * (e1 * 3.0 * 0.5 - e1 * 27.0 * e1 * e1 * 0.03125) + mu)
++ Math.Sin(mu * 6.0) * (e1 * 151.0 * e1 * e1 / 96.0);
+double sinPhi = Math.Sin(phi);
+double denominator = 1.0 - sinPhi * eccSquared * sinPhi;
+double n = radius / Math.Sqrt(denominator);
+double tanPhi = Math.Tan(phi);
+double t = tanPhi * tanPhi;
+double cosPhi = Math.Cos(phi);
+double c = cosPhi * eccPrimeSquared * cosPhi;
+// d is the distance from the 500000 false easting in scaled radii; the caller removes any
+// 10,000,000 false northing before calling, since northing is used as given.
+double d = (easting - 500000.0) / (n * 0.9996);
+double c3Squared = c * 3.0 * c;
+*DoubleAt(converter, 0) = (phi - tanPhi * n / (oneMinusEcc * radius / Math.Pow(denominator, 1.5))
+* (d * d * 0.5
+- (t * 3.0 + 5.0 + c * 10.0 - c * 4.0 * c - eccPrimeSquared * 9.0) * d * d * d * d / 24.0
++ (t * 90.0 + 61.0 + c * 298.0 + t * 45.0 * t - eccPrimeSquared * 252.0 - c3Squared) * d * d * d * d * d * d / 720.0)) * nb;
+*DoubleAt(converter, 8) = ((5.0 - c * 2.0 + t * 28.0 - c3Squared + eccPrimeSquared * 8.0 + t * 24.0 * t) * d * d * d * d * d / 120.0
++ (d - (t * 2.0 + 1.0 + c) * d * d * d / 6.0)) / cosPhi * nb + (zone * 6 - 183);
+}
+}
