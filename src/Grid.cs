@@ -122,9 +122,8 @@ partial class Grid
 		int np;
 		int nb;
 
-		// Dimension 0 is treated as the ping index here because txdcr_easting is indexed by i,
-		// while allocate_arrays sizes dimension 0 by beams; both arrays must agree in length for
-		// this to stay in range.
+		// The grids are [beam, ping], as allocate_arrays sizes them, so the transducer position
+		// is taken by the ping index j.
 		np = depth.GetLength(0);
 		nb = depth.GetLength(1);
 
@@ -132,8 +131,8 @@ partial class Grid
 			for (j = 0; (j < nb); j++)
 			{
 				find_mean_normal_to_grid(i, j);
-				de = easting[i, j] - txdcr_easting[i];
-				dn = northing[i, j] - txdcr_northing[i];
+				de = easting[i, j] - txdcr_easting[j];
+				dn = northing[i, j] - txdcr_northing[j];
 				// Zero when the beam position equals the transducer position, which makes de and
 				// dn NaN and propagates NaN into both slopes.
 				n = Math.Sqrt((dn * dn) + (de * de));
@@ -146,6 +145,47 @@ partial class Grid
 				xtslope[i, j] = ((TANGENT->e) * de) + ((TANGENT->n) * dn);
 				ltslope[i, j] = ((TANGENT->e) * dn) - ((TANGENT->n) * de);
 			}
+	}
+
+	/// <summary>
+	/// Leaves in TANGENT the depth gradient at cell [i, j] (e: change of depth per metre east, n:
+	/// per metre north), from the mean normal of the triangles that the cell forms with its
+	/// neighbours [i+1, j], [i, j+1], [i-1, j] and [i, j-1], taken two by two, that lie inside the
+	/// grid. The edges are taken from the cell, so the float points keep their precision.
+	/// </summary>
+	private unsafe void find_mean_normal_to_grid(int i, int j)
+	{
+		int[] di = { 1, 0, -1, 0 };
+		int[] dj = { 0, 1, 0, -1 };
+		double ne = 0, nn = 0, nz = 0;
+
+		for (int k = 0; (k < 4); k++)
+		{
+			if (!edge_to_neighbour(i, j, i + di[k], j + dj[k], P1) ||
+				!edge_to_neighbour(i, j, i + di[(k + 1) % 4], j + dj[(k + 1) % 4], P2))
+				continue;
+			// Normal of the triangle, turned to a positive depth component
+			Module1.SetPoint(P3, ((double)P1->n * P2->z) - ((double)P1->z * P2->n),
+				((double)P1->z * P2->e) - ((double)P1->e * P2->z),
+				((double)P1->e * P2->n) - ((double)P1->n * P2->e));
+			Module1.Normalize(P3);
+			if (P3->z < 0)
+				Module1.Scale(P3, -1);
+			ne = ne + P3->e;
+			nn = nn + P3->n;
+			nz = nz + P3->z;
+		}
+		Module1.SetPoint(TANGENT, -ne / nz, -nn / nz, 0);
+	}
+
+	// Sets P to the edge from cell [i, j] to cell [p, q]; false when [p, q] lies outside the grid.
+	private unsafe bool edge_to_neighbour(int i, int j, int p, int q, C3Point* P)
+	{
+		if ((p < 0) || (p >= depth.GetLength(0)) || (q < 0) || (q >= depth.GetLength(1)))
+			return false;
+		Module1.SetPoint(P, easting[p, q] - easting[i, j], northing[p, q] - northing[i, j],
+			depth[p, q] - depth[i, j]);
+		return true;
 	}
 
 	/// <summary>
@@ -208,9 +248,9 @@ partial class Grid
 
 		for (i = 0; (i < x.GetLength(0)); i++)
 			for (j = 0; (j < x.GetLength(1)); j++)
-				if (x_mask[i, 0] == 0.0)
+				if (x_mask[i, j] == 0.0)
 				{
-					delta = x_filt[i, 0] - x[i, 0];
+					delta = x_filt[i, j] - x[i, j];
 					std = std + (delta * delta);
 					k = k + 1;
 				}
@@ -219,11 +259,11 @@ partial class Grid
 		std = Math.Sqrt(std / (k - 1)) * factor;
 		for (i = 0; (i < x.GetLength(0)); i++)
 			for (j = 0; (j < x.GetLength(1)); j++)
-				if (x_mask[i, 0] == 0.0)
+				if (x_mask[i, j] == 0.0)
 				{
-					delta = x_filt[i, 0] - x[i, 0];
+					delta = x_filt[i, j] - x[i, j];
 					if (Math.Abs(delta) < std)
-						x_filt[i, 0] = x[i, 0];
+						x_filt[i, j] = x[i, j];
 				}
 
 		return x_filt;

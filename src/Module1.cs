@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Windows.Forms;
@@ -22,22 +23,29 @@ private const int BeamFlagsOffset = 756;
 private const int BeamCountOffset = 136;
 private const int ScaleFlagsOffset = 208;
 
+// Degrees to radians and radians to degrees.
+internal const double na = Math.PI / 180.0;
+internal const double nb = 180.0 / Math.PI;
+
 private static readonly int[] DatagramBufferOffsets = { 68528, 68560, 68556, 68552, 68544, 68, 124, 176, 180, 69276, 69272, 232, 68448, 68488, 68376, 68408, 24 };
 private static readonly int[] BeamBufferOffsets = { 704, 708, 716, 764, 696, 720, 756, 732, 712 };
 private static readonly int[] ClearedReaderFields = { 3240, 3252, 3248, 3220, 3236, 3232, 3224, 3228, 696, 704, 744, 708, 748, 716, 764, 756, 1160, 700, 712, 720, 724, 728, 732, 760, 752, 768, 772, 736, 740, 1348, 1352, 67836, 67828, 67832, 67840 };
 
-[DllImport("",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="")]
+[DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="free")]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void NativeDelete(void* p0);
-[DllImport("",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="")]
+[DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="malloc")]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void* NativeNew(uint p0);
-[DllImport("",CallingConvention=CallingConvention.ThisCall,SetLastError=true,EntryPoint="")]
+[DllImport("msvcrt20.dll",CallingConvention=CallingConvention.ThisCall,SetLastError=true,EntryPoint="StreamRead")]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe NativeInterop.bf* StreamRead(NativeInterop.bf* p0,sbyte* p1,int p2);
-[DllImport("",CallingConvention=CallingConvention.ThisCall,SetLastError=true,EntryPoint="")]
+[DllImport("msvcrt20.dll",CallingConvention=CallingConvention.ThisCall,SetLastError=true,EntryPoint="StreamClose")]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void StreamClose(NativeInterop.ca* p0);
+[DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="StreamOpen")]
+[SuppressUnmanagedCodeSecurity]
+public static extern unsafe NativeInterop.bf* StreamOpen(string path);
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="malloc")]
 public static extern unsafe void* malloc(uint Size);
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="free")]
@@ -134,8 +142,16 @@ SetPointer(ellipsoid, 4, name);
 *DoubleAt(ellipsoid, 16) = ecc;
 return ellipsoid;
 }
+// Sets a converter's radius and eccentricity squared from an ellipsoid, with no zone set.
+internal static utmconverter* InitUtmConverter(utmconverter* converter, Ellipsoid* ellipsoid)
+{
+*DoubleAt(converter, 48) = *DoubleAt(ellipsoid, 8);
+*DoubleAt(converter, 56) = *DoubleAt(ellipsoid, 16);
+*IntAt(converter, 32) = -1;
+return converter;
+}
 [STAThread]
-internal static int main(string[] args)
+internal static int Main(string[] args)
 {
 Application.EnableVisualStyles();
 Application.SetCompatibleTextRenderingDefault(false);
@@ -503,19 +519,19 @@ if (first == 0)
 return ResizePolygon(polygon, last + 1);
 }
 // When first <= last the range is kept by resizing to last+1 and removing the points before first;
-// otherwise the points from last up to first are removed.
+// otherwise the points between last and first are removed.
 if (first <= last)
 {
 ResizePolygon(polygon, last + 1);
 for (int i = 0; i < first; i++)
 {
-sz(polygon, i);
+sz(polygon, 0);
 }
 return ResizePolygon(polygon, *IntAt(polygon, PolygonCountOffset));
 }
-for (int i = last; i < first; i++)
+for (int i = last + 1; i < first; i++)
 {
-sz(polygon, i);
+sz(polygon, last + 1);
 }
 return ResizePolygon(polygon, *IntAt(polygon, PolygonCountOffset));
 }
@@ -572,6 +588,85 @@ return index > first && index < last;
 }
 // The inside range excludes both ends, even when it wraps.
 return !(index >= last && index <= first);
+}
+
+// Twice the signed area of the triangle (a, b, c) on e and n: positive when c lies left of a->b.
+private static double Area2(C3Point a, C3Point b, C3Point c)
+{
+return ((double)b.e - a.e) * ((double)c.n - a.n) - ((double)c.e - a.e) * ((double)b.n - a.n);
+}
+internal static bool Left(C3Point a, C3Point b, C3Point c)
+{
+return Area2(a, b, c) > 0.0;
+}
+internal static bool Colinear(C3Point a, C3Point b, C3Point c)
+{
+return Area2(a, b, c) == 0.0;
+}
+internal static bool Between(C3Point a, C3Point b, C3Point c)
+{
+if (!Colinear(a, b, c))
+{
+return false;
+}
+// c lies on the segment a-b, compared by e unless a and b share it.
+if (a.e != b.e)
+{
+return (a.e <= c.e && c.e <= b.e) || (a.e >= c.e && c.e >= b.e);
+}
+return (a.n <= c.n && c.n <= b.n) || (a.n >= c.n && c.n >= b.n);
+}
+internal static bool su(CPolygon* polygon)
+{
+int count = *IntAt(polygon, PolygonCountOffset);
+return count > 1 && PointsEqual(PointAt(polygon, 0), PointAt(polygon, count - 1));
+}
+internal static void sz(CPolygon* polygon, int index)
+{
+int count = *IntAt(polygon, PolygonCountOffset);
+for (int i = index; i < count - 1; i++)
+{
+AssignPoint(PointAt(polygon, i), PointAt(polygon, i + 1));
+}
+*IntAt(polygon, PolygonCountOffset) = count - 1;
+}
+internal static bool ti(CPolygon* polygon, int first, int second)
+{
+// A closed polygon's repeated last point is not a vertex of its own.
+int count = *IntAt(polygon, PolygonCountOffset) - (su(polygon) ? 1 : 0);
+int[] ends = { first, second };
+for (int k = 0; k < 2; k++)
+{
+C3Point a = *PointAt(polygon, ends[k]);
+C3Point b = *PointAt(polygon, ends[1 - k]);
+C3Point previous = *PointAt(polygon, (ends[k] + count - 1) % count);
+C3Point next = *PointAt(polygon, (ends[k] + 1) % count);
+// At a convex vertex b must lie strictly inside the cone; at a reflex one, outside the
+// complementary cone.
+bool inside = Left(a, next, previous) || Colinear(a, next, previous)
+? Left(a, b, previous) && Left(b, a, next)
+: !((Left(a, b, next) || Colinear(a, b, next)) && (Left(b, a, previous) || Colinear(b, a, previous)));
+if (!inside)
+{
+return false;
+}
+}
+return true;
+}
+internal static bool th(CPolygon* polygon, int first, int second)
+{
+int count = *IntAt(polygon, PolygonCountOffset) - (su(polygon) ? 1 : 0);
+for (int i = 0; i < count; i++)
+{
+int j = (i + 1) % count;
+// Edges that touch either end of the segment are passed over.
+if (i != first && i != second && j != first && j != second &&
+Intersect(*PointAt(polygon, first), *PointAt(polygon, second), *PointAt(polygon, i), *PointAt(polygon, j)))
+{
+return false;
+}
+}
+return true;
 }
 
 internal static double pow(double value, int exponent)
@@ -907,5 +1002,304 @@ double c3Squared = c * 3.0 * c;
 + (t * 90.0 + 61.0 + c * 298.0 + t * 45.0 * t - eccPrimeSquared * 252.0 - c3Squared) * d * d * d * d * d * d / 720.0)) * nb;
 *DoubleAt(converter, 8) = ((5.0 - c * 2.0 + t * 28.0 - c3Squared + eccPrimeSquared * 8.0 + t * 24.0 * t) * d * d * d * d * d / 120.0
 + (d - (t * 2.0 + 1.0 + c) * d * d * d / 6.0)) / cosPhi * nb + (zone * 6 - 183);
+}
+
+// True while the datagram being read is in the other byte order than this machine's.
+private static bool reverseOrder;
+
+// Copies a field of the datagram in the buffer, at its offset from the length field, into value in
+// this machine's byte order.
+private static byte* Field(datagram* dg, int offset, byte* value, int size)
+{
+byte* field = At(GetPointer(dg, DatagramBufferOffset), offset - 4);
+for (int k = 0; k < size; k++)
+{
+value[k] = field[k];
+}
+if (reverseOrder)
+{
+ReverseBytes(dg, value, size);
+}
+return value;
+}
+private static int U1(datagram* dg, int offset) { byte v; return *Field(dg, offset, &v, 1); }
+private static int S1(datagram* dg, int offset) { sbyte v; Field(dg, offset, (byte*)&v, 1); return v; }
+private static int U2(datagram* dg, int offset) { ushort v; Field(dg, offset, (byte*)&v, 2); return v; }
+private static int S2(datagram* dg, int offset) { short v; Field(dg, offset, (byte*)&v, 2); return v; }
+private static uint U4(datagram* dg, int offset) { uint v; Field(dg, offset, (byte*)&v, 4); return v; }
+private static float F4(datagram* dg, int offset) { float v; Field(dg, offset, (byte*)&v, 4); return v; }
+private static double BeamValue(GsfReader* reader, int offset, int beam)
+{
+return ((double*)GetPointer(reader, offset))[beam];
+}
+private static void SetBeamValue(GsfReader* reader, int offset, int beam, double value)
+{
+((double*)GetPointer(reader, offset))[beam] = value;
+}
+// Sets the time at offset (seconds, and nanoseconds 8 bytes on) from a datagram's date (yyyymmdd)
+// and time (ms since midnight), through mktime.
+private static void SetTime(void* owner, int offset, datagram* dg, int dateOffset, int timeOffset)
+{
+int date = (int)U4(dg, dateOffset);
+uint ms = U4(dg, timeOffset);
+TimeStruct time = new TimeStruct();
+time.tm_year = date / 10000 - 1900;
+time.tm_mon = date / 100 % 100 - 1;
+time.tm_mday = date % 100;
+time.tm_sec = (int)(ms / 1000);
+*(long*)At(owner, offset) = mktime(&time);
+*IntAt(owner, offset + 8) = (int)(ms % 1000) * 1000000;
+}
+// Opens a GSF file into the reader's handle field; a failure leaves the status -1 and throws.
+internal static void OpenGsf(GsfReader* reader, string path, int mode)
+{
+IntPtr name = Marshal.StringToHGlobalAnsi(path);
+*IntAt(reader, GsfStatusOffset) = gsfOpen((sbyte*)name, mode, IntAt(reader, GsfHandleOffset));
+Marshal.FreeHGlobal(name);
+if (*IntAt(reader, GsfStatusOffset) != 0)
+{
+throw new IOException("Cannot open " + path);
+}
+}
+// Converts one Kongsberg .all file into one GSF file: datagram after datagram is read into the
+// datagram's buffer and handed to its handler, and the pending ping is written at the end.
+internal static void ConvertToGsf(string allPath, string gsfPath)
+{
+long left = new FileInfo(allPath).Length - 4;
+GsfReader gsf = new GsfReader();
+GsfReader* reader = &gsf;
+datagram data = new datagram();
+datagram* dg = &data;
+OpenGsf(reader, gsfPath, 1);
+SetPointer(dg, DatagramStreamOffset, StreamOpen(allPath));
+while (left >= 0)
+{
+byte* field = ReadBytes(dg, 4);
+// A length beyond the bytes left means the datagram is in the other byte order.
+reverseOrder = *(uint*)field > left;
+if (reverseOrder)
+{
+ReverseBytes(dg, field, 4);
+}
+int length = *(int*)field;
+if ((uint)length > left)
+{
+break;
+}
+left -= length + 4;
+ReadBytes(dg, length);
+*At(dg, 8) = (byte)U1(dg, 5);
+DispatchDatagram(reader, dg);
+}
+WritePendingPing(reader);
+FreeDatagram(dg);
+CloseDatagramStream(dg);
+CloseGsf(reader);
+}
+internal static void WritePendingPing(GsfReader* reader)
+{
+if (*(short*)At(reader, BeamCountOffset) > 0)
+{
+ComputeScaleFactors(reader);
+*IntAt(reader, 3248) = 2;
+WriteRecord(reader);
+*(short*)At(reader, BeamCountOffset) = 0;
+}
+}
+// Starts or goes on with the swath ping of a D, N or X datagram: a pending ping of another time is
+// written first, and a new ping's beam arrays are cleared.
+private static void BeginPing(GsfReader* reader, datagram* dg, int beams)
+{
+long* time = stackalloc long[2];
+SetTime(time, 0, dg, 8, 12);
+bool samePing = *(short*)At(reader, BeamCountOffset) != 0 && *(long*)At(reader, 88) == time[0] && *IntAt(reader, 96) == *IntAt(time, 8);
+if (!samePing)
+{
+WritePendingPing(reader);
+*(long*)At(reader, 88) = time[0];
+*IntAt(reader, 96) = *IntAt(time, 8);
+}
+EnsureBeamBuffers(reader, (uint)beams);
+if (!samePing)
+{
+foreach (int offset in BeamBufferOffsets)
+{
+byte* buffer = (byte*)GetPointer(reader, offset);
+for (int k = offset == BeamFlagsOffset ? beams : beams * 8; k > 0; k--)
+{
+buffer[k - 1] = 0;
+}
+}
+}
+*(short*)At(reader, BeamCountOffset) = (short)beams;
+}
+// 'D': depth datagram.
+internal static void ul(GsfReader* reader, datagram* dg)
+{
+int beams = U1(dg, 27);
+BeginPing(reader, dg, beams);
+*DoubleAt(reader, 160) = U2(dg, 20) * 0.01;
+double zResolution = U1(dg, 28) * 0.01;
+double xyResolution = U1(dg, 29) * 0.01;
+double samplingRate = U2(dg, 30);
+for (int i = 0; i < beams; i++)
+{
+int beam = 32 + 16 * i;
+SetBeamValue(reader, 696, i, S2(dg, beam) * zResolution);
+SetBeamValue(reader, 704, i, S2(dg, beam + 2) * xyResolution);
+SetBeamValue(reader, 708, i, S2(dg, beam + 4) * xyResolution);
+// The depression angle is taken from the horizontal, the beam angle from the vertical.
+SetBeamValue(reader, 716, i, 90.0 - S2(dg, beam + 6) * 0.01);
+SetBeamValue(reader, 764, i, U2(dg, beam + 8) * 0.01);
+SetBeamValue(reader, 712, i, U2(dg, beam + 10) / samplingRate);
+SetBeamValue(reader, 732, i, U1(dg, beam + 12));
+SetBeamValue(reader, 720, i, S1(dg, beam + 14) * 0.5);
+}
+}
+// 'X': XYZ 88 datagram, and 'N': raw range and angle 78 datagram; together they fill one ping.
+internal static void uk(GsfReader* reader, datagram* dg)
+{
+if ((char)*At(dg, 8) == 'X')
+{
+int beams = U2(dg, 28);
+BeginPing(reader, dg, beams);
+*DoubleAt(reader, 160) = U2(dg, 20) * 0.01;
+for (int i = 0; i < beams; i++)
+{
+int beam = 40 + 20 * i;
+SetBeamValue(reader, 696, i, F4(dg, beam));
+SetBeamValue(reader, 704, i, F4(dg, beam + 4));
+SetBeamValue(reader, 708, i, F4(dg, beam + 8));
+SetBeamValue(reader, 732, i, U1(dg, beam + 14));
+SetBeamValue(reader, 720, i, S2(dg, beam + 18) * 0.1);
+// Bit 7 of the detection info marks a beam with no valid detection.
+((byte*)GetPointer(reader, BeamFlagsOffset))[i] = (byte)(U1(dg, beam + 16) >> 7);
+}
+return;
+}
+int sectors = U2(dg, 22);
+int count = U2(dg, 24);
+BeginPing(reader, dg, count);
+for (int i = 0; i < count; i++)
+{
+int beam = 36 + 24 * sectors + 16 * i;
+SetBeamValue(reader, 716, i, S2(dg, beam) * 0.01);
+SetBeamValue(reader, 712, i, F4(dg, beam + 8));
+// The forward angle is the tilt of the beam's transmit sector.
+SetBeamValue(reader, 764, i, S2(dg, 36 + 24 * U1(dg, beam + 2)) * 0.01);
+}
+}
+// 'S': seabed image datagram; each listed beam of the pending ping gets the mean of its samples.
+internal static void un(GsfReader* reader, datagram* dg)
+{
+int entries = U1(dg, 35);
+int sample = 36 + 6 * entries;
+for (int k = 0; k < entries; k++)
+{
+int beam = U1(dg, 36 + 6 * k);
+int samples = U2(dg, 38 + 6 * k);
+double sum = 0.0;
+for (int s = 0; s < samples; s++)
+{
+sum += S1(dg, sample + s);
+}
+sample += samples;
+if (beam < *(short*)At(reader, BeamCountOffset) && samples > 0)
+{
+SetBeamValue(reader, 720, beam, sum * 0.5 / samples);
+}
+}
+}
+// 'U': sound velocity profile datagram, written as a sound velocity profile record.
+internal static void uo(GsfReader* reader, datagram* dg)
+{
+int points = U2(dg, 28);
+double resolution = U2(dg, 30) * 0.01;
+SetTime(reader, 1296, dg, 20, 24);
+SetTime(reader, 1312, dg, 8, 12);
+*IntAt(reader, 1344) = points;
+double* depth = (double*)NativeNew(DoubleArrayBytes((uint)points));
+double* speed = (double*)NativeNew(DoubleArrayBytes((uint)points));
+for (int i = 0; i < points; i++)
+{
+depth[i] = U4(dg, 32 + 8 * i) * resolution;
+speed[i] = U4(dg, 36 + 8 * i) * 0.1;
+}
+SetPointer(reader, 1348, depth);
+SetPointer(reader, 1352, speed);
+*IntAt(reader, 3248) = 3;
+WriteRecord(reader);
+NativeDelete(depth);
+NativeDelete(speed);
+SetPointer(reader, 1348, null);
+SetPointer(reader, 1352, null);
+}
+// 'I': installation parameters datagram, written as a comment record of its text, which ends at
+// the spare byte or the ETX.
+internal static void uj(GsfReader* reader, datagram* dg)
+{
+sbyte* text = (sbyte*)At(GetPointer(dg, DatagramBufferOffset), 22 - 4);
+int length = 0;
+while (text[length] != 0 && text[length] != 3)
+{
+length++;
+}
+sbyte* comment = (sbyte*)NativeNew((uint)length + 1);
+strncpy(comment, text, (uint)length);
+comment[length] = 0;
+SetTime(reader, 2936, dg, 8, 12);
+*IntAt(reader, 2952) = length;
+SetPointer(reader, 2956, comment);
+*IntAt(reader, 3248) = 6;
+WriteRecord(reader);
+NativeDelete(comment);
+SetPointer(reader, 2956, null);
+}
+// Loads the pings of a GSF file into the grid, beams by pings, with positions in UTM on WGS-84.
+internal static void LoadGsf(Grid grid, string path)
+{
+GsfReader gsf = new GsfReader();
+GsfReader* reader = &gsf;
+OpenGsf(reader, path, 2);
+int pings = gsfGetNumberRecords(*IntAt(reader, GsfHandleOffset), 2);
+int beams = 0;
+for (int j = 0; j < pings; j++)
+{
+ReadRecord(reader, 2);
+beams = Math.Max(beams, *(short*)At(reader, BeamCountOffset));
+}
+Seek(reader);
+grid.allocate_arrays(pings, beams);
+Ellipsoid ellipsoid;
+utmconverter converter;
+InitUtmConverter(&converter, InitEllipsoid(&ellipsoid, 23, null, 6378137.0, 0.00669438));
+for (int j = 0; j < pings; j++)
+{
+ReadRecord(reader, 2);
+double latitude = *DoubleAt(reader, 104);
+double longitude = *DoubleAt(reader, 112);
+LatLonToUtm(&converter, latitude, longitude);
+grid.txdcr_easting[j] = *DoubleAt(&converter, 24);
+grid.txdcr_northing[j] = *DoubleAt(&converter, 16);
+double heading = na * ConvergenceCorrection(&converter, *DoubleAt(reader, 160), latitude, longitude);
+int count = *(short*)At(reader, BeamCountOffset);
+for (int i = 0; i < beams; i++)
+{
+// Beams past the ping's count are flagged.
+grid.beam_flag[i, j] = 1;
+if (i < count)
+{
+double across = BeamValue(reader, 704, i);
+double along = BeamValue(reader, 708, i);
+grid.easting[i, j] = grid.txdcr_easting[j] + along * Math.Sin(heading) + across * Math.Cos(heading);
+grid.northing[i, j] = grid.txdcr_northing[j] + along * Math.Cos(heading) - across * Math.Sin(heading);
+grid.depth[i, j] = BeamValue(reader, 696, i);
+grid.beam_backscatter[i, j] = BeamValue(reader, 720, i);
+grid.beam_angle[i, j] = BeamValue(reader, 716, i);
+grid.beam_flag[i, j] = ((byte*)GetPointer(reader, BeamFlagsOffset))[i];
+}
+}
+}
+CloseGsf(reader);
 }
 }
