@@ -3,13 +3,8 @@ using System.Runtime.InteropServices;
 
 partial class Grid
 {
-	/// <summary>
-	/// Approximately pi/180 (0.0175 vs 0.017453...), so degree values stored through the setters
-	/// come back slightly scaled; M_RAD2DEG is close to but not exactly the inverse of this
-	/// constant.
-	/// </summary>
-	private const double M_DEG2RAD = 0.017500000074505806;
-	private const double M_RAD2DEG = 57.295780181884766;
+	private const double M_DEG2RAD = Math.PI / 180.0;
+	private const double M_RAD2DEG = 180.0 / Math.PI;
 	private const int M_MAXIMUM_ANGLE = 90;
 
 	public double[,] beam_angle;
@@ -62,10 +57,10 @@ partial class Grid
 	{
 		range = 50;
 		water_depth = 40;
-		angle_off_nadir_at_tranducer = 45;
+		angle_off_nadir_at_tranducer = 45 * M_DEG2RAD;
 		sound_speed_at_transducer = 1500.0;
-		rx_beam_width = 1;
-		tx_beam_width = 1;
+		rx_beam_width = 1 * M_DEG2RAD;
+		tx_beam_width = 1 * M_DEG2RAD;
 
 		// Allocate all memory used in finding grid slopes
 		P1 = (C3Point*)Marshal.AllocHGlobal(sizeof(C3Point));
@@ -300,10 +295,7 @@ partial class Grid
 	/// </summary>
 	public double Angle_off_nadir_at_seabed() { double a; a = System.Math.Asin((System.Math.Sin(angle_off_nadir_at_tranducer) * sound_speed_at_seabed / sound_speed_at_transducer)); angle_off_nadir_at_seabed = a; return a * M_RAD2DEG; }
 	public void Grazing_angle_on_seabed(double val) { grazing_angle_on_seabed = (val * M_DEG2RAD); }
-	/// <summary>
-	/// Mixes radian fields with 90.0 and returns the sum without converting it to degrees.
-	/// </summary>
-	public double Grazing_angle_on_seabed() { double a; a = along_track_slope + 90.0 - angle_off_nadir_at_seabed; grazing_angle_on_seabed = a; return a; }
+	public double Grazing_angle_on_seabed() { double a; a = along_track_slope + (90.0 * M_DEG2RAD) - angle_off_nadir_at_seabed; grazing_angle_on_seabed = a; return a * M_RAD2DEG; }
 	public void Sound_speed_at_seabed(double val) { sound_speed_at_seabed = val; }
 	public double Sound_speed_at_seabed() { return sound_speed_at_seabed; }
 
@@ -342,6 +334,6 @@ partial class Grid
 							  sound_speed_at_seabed / sound_speed_at_transducer));
 		angle_off_nadir_at_seabed = y;
 		ar_offnadir = System.Math.Log10((System.Math.Sin(along_track_slope) * x) /
-										System.Math.Sin(angle_off_nadir_at_seabed * M_RAD2DEG)) * 10.0;
+										System.Math.Sin(angle_off_nadir_at_seabed)) * 10.0;
 	}
 }

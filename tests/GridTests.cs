@@ -55,14 +55,14 @@ public class GridTests
 	}
 
 	[Fact]
-	public void AngleAtSeabedFollowsSnellsLaw()
+	public void SeabedAnglesFollowSnellsLawInDegrees()
 	{
 		Grid grid = new Grid();
 		grid.Angle_off_nadir_at_tranducer(30);
 		grid.Sound_speed_at_transducer(1500);
 		grid.Sound_speed_at_seabed(1530);
-		const double rad2deg = 57.295780181884766;
-		double seabed = grid.Angle_off_nadir_at_seabed() / rad2deg;
-		Assert.Equal(Math.Sin(grid.Angle_off_nadir_at_tranducer() / rad2deg) / 1500, Math.Sin(seabed) / 1530, 12);
+		double seabed = Math.Asin(0.5 * 1530 / 1500) * 180 / Math.PI;
+		Assert.Equal(seabed, grid.Angle_off_nadir_at_seabed(), 9);
+		Assert.Equal(90 - seabed, grid.Grazing_angle_on_seabed(), 9);
 	}
 }
