@@ -24,8 +24,8 @@ private const int BeamCountOffset = 136;
 private const int ScaleFlagsOffset = 208;
 
 // Degrees to radians and radians to degrees.
-internal const double na = Math.PI / 180.0;
-internal const double nb = 180.0 / Math.PI;
+internal const double M_DEG2RAD = Math.PI / 180.0;
+internal const double M_RAD2DEG = 180.0 / Math.PI;
 
 private static readonly int[] DatagramBufferOffsets = { 68528, 68560, 68556, 68552, 68544, 68, 124, 176, 180, 69276, 69272, 232, 68448, 68488, 68376, 68408, 24 };
 private static readonly int[] BeamBufferOffsets = { 704, 708, 716, 764, 696, 720, 756, 732, 712 };
@@ -889,7 +889,7 @@ internal static double ConvergenceCorrection(utmconverter* converter, double val
 {
 // The correction grows with the sine of the latitude and the distance from the central meridian
 // stored by ComputeZone, and it is kept at offset 80 for later reads.
-double correction = Math.Sin(na * latitude) * (longitude - *DoubleAt(converter, 88));
+double correction = Math.Sin(M_DEG2RAD * latitude) * (longitude - *DoubleAt(converter, 88));
 *DoubleAt(converter, 80) = correction;
 return value - correction;
 }
@@ -934,9 +934,9 @@ internal static void LatLonToUtm(utmconverter* converter, double latitude, doubl
 {
 double radius = *DoubleAt(converter, 48);
 double eccSquared = *DoubleAt(converter, 56);
-double latRad = na * latitude;
+double latRad = M_DEG2RAD * latitude;
 double shifted = longitude + 180.0;
-double lonRad = (shifted - (int)(shifted / 360.0) * 360 - 180.0) * na;
+double lonRad = (shifted - (int)(shifted / 360.0) * 360 - 180.0) * M_DEG2RAD;
 // A negative zone means none was set, so the zone is computed from the position; a zone already
 // stored is reused even if the point lies in another zone.
 if (*IntAt(converter, 32) < 0)
@@ -953,7 +953,7 @@ double c = cosLat * eccPrimeSquared * cosLat;
 // The central meridian is derived from the stored zone, not from the longitude, so a forced zone
 // such as 32 or 33 from ComputeZone shifts a accordingly. Example: zone 31 gives 31*6-183 = 3
 // degrees.
-double a = (lonRad - (*IntAt(converter, 32) * 6 - 183) * na) * cosLat;
+double a = (lonRad - (*IntAt(converter, 32) * 6 - 183) * M_DEG2RAD) * cosLat;
 double tSquared = t * t;
 *DoubleAt(converter, 24) = ((5.0 - t * 18.0 + tSquared + c * 72.0 - eccPrimeSquared * 58.0) * a * a * a * a * a / 120.0 + ((1.0 - t + c) * a * a * a / 6.0 + a)) * (n * 0.9996) + 500000.0;
 double ecc3 = eccSquared * 3.0;
@@ -999,9 +999,9 @@ double c3Squared = c * 3.0 * c;
 *DoubleAt(converter, 0) = (phi - tanPhi * n / (oneMinusEcc * radius / Math.Pow(denominator, 1.5))
 * (d * d * 0.5
 - (t * 3.0 + 5.0 + c * 10.0 - c * 4.0 * c - eccPrimeSquared * 9.0) * d * d * d * d / 24.0
-+ (t * 90.0 + 61.0 + c * 298.0 + t * 45.0 * t - eccPrimeSquared * 252.0 - c3Squared) * d * d * d * d * d * d / 720.0)) * nb;
++ (t * 90.0 + 61.0 + c * 298.0 + t * 45.0 * t - eccPrimeSquared * 252.0 - c3Squared) * d * d * d * d * d * d / 720.0)) * M_RAD2DEG;
 *DoubleAt(converter, 8) = ((5.0 - c * 2.0 + t * 28.0 - c3Squared + eccPrimeSquared * 8.0 + t * 24.0 * t) * d * d * d * d * d / 120.0
-+ (d - (t * 2.0 + 1.0 + c) * d * d * d / 6.0)) / cosPhi * nb + (zone * 6 - 183);
++ (d - (t * 2.0 + 1.0 + c) * d * d * d / 6.0)) / cosPhi * M_RAD2DEG + (zone * 6 - 183);
 }
 
 // True while the datagram being read is in the other byte order than this machine's.
@@ -1281,7 +1281,7 @@ double longitude = *DoubleAt(reader, 112);
 LatLonToUtm(&converter, latitude, longitude);
 grid.txdcr_easting[j] = *DoubleAt(&converter, 24);
 grid.txdcr_northing[j] = *DoubleAt(&converter, 16);
-double heading = na * ConvergenceCorrection(&converter, *DoubleAt(reader, 160), latitude, longitude);
+double heading = M_DEG2RAD * ConvergenceCorrection(&converter, *DoubleAt(reader, 160), latitude, longitude);
 int count = *(short*)At(reader, BeamCountOffset);
 for (int i = 0; i < beams; i++)
 {
