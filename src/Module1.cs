@@ -742,20 +742,20 @@ internal static void DispatchDatagram(GsfReader* reader, datagram* dg)
 switch ((char)*At(dg, 8))
 {
 case 'D':
-ul(reader, dg);
+ConvertDepth(reader, dg);
 break;
 case 'I':
-uj(reader, dg);
+ConvertInstallationParameters(reader, dg);
 break;
 case 'N':
 case 'X':
-uk(reader, dg);
+ConvertXyzOrRawRange(reader, dg);
 break;
 case 'S':
-un(reader, dg);
+ConvertSeabedImage(reader, dg);
 break;
 case 'U':
-uo(reader, dg);
+ConvertSoundVelocityProfile(reader, dg);
 break;
 }
 }
@@ -1134,7 +1134,7 @@ buffer[k - 1] = 0;
 *(short*)At(reader, BeamCountOffset) = (short)beams;
 }
 // 'D': depth datagram.
-internal static void ul(GsfReader* reader, datagram* dg)
+internal static void ConvertDepth(GsfReader* reader, datagram* dg)
 {
 int beams = U1(dg, 27);
 BeginPing(reader, dg, beams);
@@ -1157,7 +1157,7 @@ SetBeamValue(reader, 720, i, S1(dg, beam + 14) * 0.5);
 }
 }
 // 'X': XYZ 88 datagram, and 'N': raw range and angle 78 datagram; together they fill one ping.
-internal static void uk(GsfReader* reader, datagram* dg)
+internal static void ConvertXyzOrRawRange(GsfReader* reader, datagram* dg)
 {
 if ((char)*At(dg, 8) == 'X')
 {
@@ -1190,7 +1190,7 @@ SetBeamValue(reader, 764, i, S2(dg, 36 + 24 * U1(dg, beam + 2)) * 0.01);
 }
 }
 // 'S': seabed image datagram; each listed beam of the pending ping gets the mean of its samples.
-internal static void un(GsfReader* reader, datagram* dg)
+internal static void ConvertSeabedImage(GsfReader* reader, datagram* dg)
 {
 int entries = U1(dg, 35);
 int sample = 36 + 6 * entries;
@@ -1211,7 +1211,7 @@ SetBeamValue(reader, 720, beam, sum * 0.5 / samples);
 }
 }
 // 'U': sound velocity profile datagram, written as a sound velocity profile record.
-internal static void uo(GsfReader* reader, datagram* dg)
+internal static void ConvertSoundVelocityProfile(GsfReader* reader, datagram* dg)
 {
 int points = U2(dg, 28);
 double resolution = U2(dg, 30) * 0.01;
@@ -1236,7 +1236,7 @@ SetPointer(reader, 1352, null);
 }
 // 'I': installation parameters datagram, written as a comment record of its text, which ends at
 // the spare byte or the ETX.
-internal static void uj(GsfReader* reader, datagram* dg)
+internal static void ConvertInstallationParameters(GsfReader* reader, datagram* dg)
 {
 sbyte* text = (sbyte*)At(GetPointer(dg, DatagramBufferOffset), 22 - 4);
 int length = 0;
