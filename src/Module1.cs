@@ -525,19 +525,19 @@ if (first <= last)
 ResizePolygon(polygon, last + 1);
 for (int i = 0; i < first; i++)
 {
-sz(polygon, 0);
+RemovePoint(polygon, 0);
 }
 return ResizePolygon(polygon, *IntAt(polygon, PolygonCountOffset));
 }
 for (int i = last + 1; i < first; i++)
 {
-sz(polygon, last + 1);
+RemovePoint(polygon, last + 1);
 }
 return ResizePolygon(polygon, *IntAt(polygon, PolygonCountOffset));
 }
 internal static bool ClosePolygon(CPolygon* polygon)
 {
-if (!su(polygon))
+if (!IsClosed(polygon))
 {
 // Appends a copy of point 0 so that the last point equals the first.
 if (!ResizePolygon(polygon, *IntAt(polygon, PolygonCountOffset) + 1))
@@ -550,7 +550,7 @@ return true;
 }
 internal static int IndexDistance(CPolygon* polygon, int Point1, int Point2)
 {
-if (!su(polygon))
+if (!IsClosed(polygon))
 {
 return Point2 - Point1;
 }
@@ -561,7 +561,7 @@ return direct < around ? direct : around;
 }
 internal static bool IsDiagonal(CPolygon* polygon, int first, int second)
 {
-return ti(polygon, first, second) && th(polygon, first, second);
+return InCones(polygon, first, second) && CrossesNoEdge(polygon, first, second);
 }
 internal static bool IsIndexInRange(CPolygon* polygon, int first, int last, int index)
 {
@@ -616,12 +616,12 @@ return (a.e <= c.e && c.e <= b.e) || (a.e >= c.e && c.e >= b.e);
 }
 return (a.n <= c.n && c.n <= b.n) || (a.n >= c.n && c.n >= b.n);
 }
-internal static bool su(CPolygon* polygon)
+internal static bool IsClosed(CPolygon* polygon)
 {
 int count = *IntAt(polygon, PolygonCountOffset);
 return count > 1 && PointsEqual(PointAt(polygon, 0), PointAt(polygon, count - 1));
 }
-internal static void sz(CPolygon* polygon, int index)
+internal static void RemovePoint(CPolygon* polygon, int index)
 {
 int count = *IntAt(polygon, PolygonCountOffset);
 for (int i = index; i < count - 1; i++)
@@ -630,10 +630,10 @@ AssignPoint(PointAt(polygon, i), PointAt(polygon, i + 1));
 }
 *IntAt(polygon, PolygonCountOffset) = count - 1;
 }
-internal static bool ti(CPolygon* polygon, int first, int second)
+internal static bool InCones(CPolygon* polygon, int first, int second)
 {
 // A closed polygon's repeated last point is not a vertex of its own.
-int count = *IntAt(polygon, PolygonCountOffset) - (su(polygon) ? 1 : 0);
+int count = *IntAt(polygon, PolygonCountOffset) - (IsClosed(polygon) ? 1 : 0);
 int[] ends = { first, second };
 for (int k = 0; k < 2; k++)
 {
@@ -653,9 +653,9 @@ return false;
 }
 return true;
 }
-internal static bool th(CPolygon* polygon, int first, int second)
+internal static bool CrossesNoEdge(CPolygon* polygon, int first, int second)
 {
-int count = *IntAt(polygon, PolygonCountOffset) - (su(polygon) ? 1 : 0);
+int count = *IntAt(polygon, PolygonCountOffset) - (IsClosed(polygon) ? 1 : 0);
 for (int i = 0; i < count; i++)
 {
 int j = (i + 1) % count;

@@ -78,7 +78,7 @@ public unsafe class ModuleTests
 		Assert.False(Module1.IsDiagonal(Polygon(&polygon, 0, 0, 2, 0, 2, 1, 1, 1, 1, 2, 0, 2), 2, 4));
 		// A notch from the west side: the chord from (4,0) to (0,4) crosses its edge.
 		Polygon(&polygon, 0, 0, 4, 0, 4, 4, 0, 4, 0, 3, 3, 2, 0, 1);
-		Assert.True(Module1.ti(&polygon, 1, 3));
+		Assert.True(Module1.InCones(&polygon, 1, 3));
 		Assert.False(Module1.IsDiagonal(&polygon, 1, 3));
 	}
 
