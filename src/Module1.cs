@@ -33,67 +33,67 @@ private static readonly int[] ClearedReaderFields = { 3240, 3252, 3248, 3220, 32
 
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="free")]
 [SuppressUnmanagedCodeSecurity]
-public static extern unsafe void NativeDelete(void* p0);
+public static extern unsafe void NativeDelete(void* block);
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="malloc")]
 [SuppressUnmanagedCodeSecurity]
-public static extern unsafe void* NativeNew(uint p0);
+public static extern unsafe void* NativeNew(uint size);
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.ThisCall,SetLastError=true,EntryPoint="StreamRead")]
 [SuppressUnmanagedCodeSecurity]
-public static extern unsafe NativeInterop.bf* StreamRead(NativeInterop.bf* p0,sbyte* p1,int p2);
+public static extern unsafe NativeInterop.istream* StreamRead(NativeInterop.istream* stream,sbyte* buffer,int count);
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.ThisCall,SetLastError=true,EntryPoint="StreamClose")]
 [SuppressUnmanagedCodeSecurity]
-public static extern unsafe void StreamClose(NativeInterop.ca* p0);
+public static extern unsafe void StreamClose(NativeInterop.ifstream* stream);
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="StreamOpen")]
 [SuppressUnmanagedCodeSecurity]
-public static extern unsafe NativeInterop.bf* StreamOpen(string path);
+public static extern unsafe NativeInterop.istream* StreamOpen(string path);
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="malloc")]
 public static extern unsafe void* malloc(uint Size);
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="free")]
-public static extern unsafe void free(void* p0);
+public static extern unsafe void free(void* block);
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="realloc")]
-public static extern unsafe void* realloc(void* p0,uint p1);
+public static extern unsafe void* realloc(void* block,uint size);
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="_gmtime64")]
-public static extern unsafe TimeStruct* _gmtime64(long* p0);
+public static extern unsafe TimeStruct* _gmtime64(long* time);
 [DllImport("msvcrt20.dll",CallingConvention=CallingConvention.Cdecl,SetLastError=true,EntryPoint="_mktime64")]
-public static extern unsafe long _mktime64(TimeStruct* p0);
+public static extern unsafe long _mktime64(TimeStruct* time);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="abs")]
 public static extern int abs(int a);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="fabs")]
 public static extern double fabs(double a);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="strncpy")]
-public static extern unsafe sbyte* strncpy(sbyte* p0,sbyte* p1,uint p2);
+public static extern unsafe sbyte* strncpy(sbyte* destination,sbyte* source,uint count);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="acos")]
-public static extern double acos(double p0);
+public static extern double acos(double x);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="asin")]
-public static extern double asin(double p0);
+public static extern double asin(double x);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="atan")]
-public static extern double atan(double p0);
+public static extern double atan(double x);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="atan2")]
-public static extern double atan2(double p0,double p1);
+public static extern double atan2(double y,double x);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="cos")]
-public static extern double cos(double p0);
+public static extern double cos(double x);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="sin")]
-public static extern double sin(double p0);
+public static extern double sin(double x);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="tan")]
-public static extern double tan(double p0);
+public static extern double tan(double x);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="log10")]
-public static extern double log10(double p0);
+public static extern double log10(double x);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="pow")]
-public static extern double pow(double p0,double p1);
+public static extern double pow(double x,double y);
 [DllImport("msvcrt20.dll",SetLastError=true,CallingConvention=CallingConvention.Cdecl,EntryPoint="sqrt")]
-public static extern double sqrt(double p0);
+public static extern double sqrt(double x);
 [DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfWrite")]
-public static extern unsafe int gsfWrite(int a,t_gsfDataID* b,t_gsfRecords* c);
+public static extern unsafe int gsfWrite(int handle,t_gsfDataID* dataId,t_gsfRecords* records);
 [DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfSeek")]
-public static extern int gsfSeek(int a,int b);
+public static extern int gsfSeek(int handle,int option);
 [DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfRead")]
-public static extern unsafe int gsfRead(int a,int b,t_gsfDataID* c,t_gsfRecords* d,byte* e,int f);
+public static extern unsafe int gsfRead(int handle,int recordId,t_gsfDataID* dataId,t_gsfRecords* records,byte* stream,int maxSize);
 [DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfClose")]
-public static extern int gsfClose(int a);
+public static extern int gsfClose(int handle);
 [DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfGetNumberRecords")]
-public static extern int gsfGetNumberRecords(int a,int b);
+public static extern int gsfGetNumberRecords(int handle,int recordId);
 [DllImport("libgsf.dll",CallingConvention=CallingConvention.Cdecl,EntryPoint="gsfOpen")]
-public static extern unsafe int gsfOpen(sbyte* a,int b,int* c);
+public static extern unsafe int gsfOpen(sbyte* filename,int mode,int* handle);
 
 private static byte* At(void* owner, int offset)
 {
@@ -161,7 +161,7 @@ return 0;
 
 internal static void CloseDatagramStream(datagram* dg)
 {
-StreamClose((NativeInterop.ca*)GetPointer(dg, DatagramStreamOffset));
+StreamClose((NativeInterop.ifstream*)GetPointer(dg, DatagramStreamOffset));
 }
 internal static void FreeDatagram(datagram* dg)
 {
@@ -194,7 +194,7 @@ SetPointer(dg, DatagramBufferOffset, NativeNew((uint)length));
 byte* buffer = (byte*)GetPointer(dg, DatagramBufferOffset);
 // The returned buffer is shared and is overwritten by the next read, so callers must copy any data
 // they keep.
-StreamRead((NativeInterop.bf*)GetPointer(dg, DatagramStreamOffset), (sbyte*)buffer, length);
+StreamRead((NativeInterop.istream*)GetPointer(dg, DatagramStreamOffset), (sbyte*)buffer, length);
 return buffer;
 }
 internal static bool DatagramHasError(datagram* dg)

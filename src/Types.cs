@@ -51,11 +51,11 @@ private fixed byte data[69288];
 }
 internal static class NativeInterop
 {
-// The C runtime's stream, seen as an input stream (bf) and as a file stream (ca).
-internal struct bf
+// The runtime's C++ file stream, seen as an istream to read and as an ifstream to close.
+internal struct istream
 {
 }
-internal struct ca
+internal struct ifstream
 {
 }
 }
