@@ -119,11 +119,11 @@ partial class Grid
 
 		// The grids are [beam, ping], as allocate_arrays sizes them, so the transducer position
 		// is taken by the ping index j.
-		np = depth.GetLength(0);
-		nb = depth.GetLength(1);
+		nb = depth.GetLength(0);
+		np = depth.GetLength(1);
 
-		for (i = 0; (i < np); i++)
-			for (j = 0; (j < nb); j++)
+		for (i = 0; (i < nb); i++)
+			for (j = 0; (j < np); j++)
 			{
 				find_mean_normal_to_grid(i, j);
 				de = easting[i, j] - txdcr_easting[j];
