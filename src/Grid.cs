@@ -87,8 +87,6 @@ partial class Grid
 		// Grid data
 		beam_angle = new double[beams, pings];
 		beam_backscatter = new double[beams, pings];
-		// beam_angle is assigned twice; only the second array survives.
-		beam_angle = new double[beams, pings];
 		corrected_backscatter = new double[beams, pings];
 		depth = new double[beams, pings];
 		xtslope = new double[beams, pings];
@@ -214,9 +212,9 @@ partial class Grid
 				if (k > 0)
 				{
 					if ((k % 2) != 0)
-						Y[m, j] = l[(int)(k / 2.0)];
+						Y[m, j] = l[k / 2];
 					else
-						Y[m, j] = l[(int)((k / 2.0) - 1)];
+						Y[m, j] = l[(k / 2) - 1];
 				}
 				else
 					Y[m, j] = 0;
@@ -293,9 +291,9 @@ partial class Grid
 	/// Snell's law: sin(angle at seabed) = sin(angle at transducer) * c_seabed / c_transducer. A
 	/// ratio that pushes the argument above 1 gives NaN.
 	/// </summary>
-	public double Angle_off_nadir_at_seabed() { double a; a = System.Math.Asin((System.Math.Sin(angle_off_nadir_at_tranducer) * sound_speed_at_seabed / sound_speed_at_transducer)); angle_off_nadir_at_seabed = a; return a * M_RAD2DEG; }
+	public double Angle_off_nadir_at_seabed() { angle_off_nadir_at_seabed = System.Math.Asin((System.Math.Sin(angle_off_nadir_at_tranducer) * sound_speed_at_seabed / sound_speed_at_transducer)); return angle_off_nadir_at_seabed * M_RAD2DEG; }
 	public void Grazing_angle_on_seabed(double val) { grazing_angle_on_seabed = (val * M_DEG2RAD); }
-	public double Grazing_angle_on_seabed() { double a; a = along_track_slope + (90.0 * M_DEG2RAD) - angle_off_nadir_at_seabed; grazing_angle_on_seabed = a; return a * M_RAD2DEG; }
+	public double Grazing_angle_on_seabed() { grazing_angle_on_seabed = along_track_slope + (90.0 * M_DEG2RAD) - angle_off_nadir_at_seabed; return grazing_angle_on_seabed * M_RAD2DEG; }
 	public void Sound_speed_at_seabed(double val) { sound_speed_at_seabed = val; }
 	public double Sound_speed_at_seabed() { return sound_speed_at_seabed; }
 
