@@ -328,9 +328,9 @@ return (float)Math.Sqrt((float)(x * x + y * y + z * z));
 internal static void Scale(C3Point* point, float factor)
 {
 float* v = (float*)point;
-v[0] = (float)((double)v[0] * factor);
-v[1] = (float)((double)v[1] * factor);
-v[2] = (float)((double)v[2] * factor);
+v[0] = v[0] * factor;
+v[1] = v[1] * factor;
+v[2] = v[2] * factor;
 }
 internal static void AssignPoint(C3Point* point, C3Point* P)
 {
@@ -344,18 +344,18 @@ internal static C3Point* MultiplyPoint(C3Point* point, C3Point* result, float f)
 {
 float* v = (float*)point;
 float* r = (float*)result;
-r[0] = (float)((double)v[0] * f);
-r[1] = (float)((double)v[1] * f);
-r[2] = (float)((double)v[2] * f);
+r[0] = v[0] * f;
+r[1] = v[1] * f;
+r[2] = v[2] * f;
 return result;
 }
 internal static C3Point* DividePoint(C3Point* point, C3Point* result, float f)
 {
 float* v = (float*)point;
 float* r = (float*)result;
-r[0] = (float)((double)v[0] / f);
-r[1] = (float)((double)v[1] / f);
-r[2] = (float)((double)v[2] / f);
+r[0] = v[0] / f;
+r[1] = v[1] / f;
+r[2] = v[2] / f;
 return result;
 }
 internal static bool PointsEqual(C3Point* point, C3Point* P)
@@ -365,7 +365,7 @@ float* other = (float*)P;
 for (int axis = 0; axis < 3; axis++)
 {
 // Points count as equal when every axis differs by at most 0.001.
-float difference = (float)Math.Abs((double)v[axis] - other[axis]);
+float difference = Math.Abs(v[axis] - other[axis]);
 if (difference > 0.001f)
 {
 return false;
@@ -384,9 +384,9 @@ float length = (float)Math.Sqrt((float)(x * x + y * y + z * z));
 if (length != 0f)
 {
 float inverse = (float)(1.0 / length);
-v[0] = (float)((double)v[0] * inverse);
-v[1] = (float)((double)v[1] * inverse);
-v[2] = (float)((double)v[2] * inverse);
+v[0] = v[0] * inverse;
+v[1] = v[1] * inverse;
+v[2] = v[2] * inverse;
 }
 }
 internal static void SetPoint(C3Point* point, double x, double y, double z)
@@ -415,7 +415,7 @@ float* r = (float*)result;
 float* s = (float*)start;
 float* e = (float*)end;
 float* p = (float*)P;
-if ((float)Math.Abs((double)s[0] - e[0]) < 0.001f)
+if (Math.Abs(s[0] - e[0]) < 0.001f)
 {
 r[0] = s[0];
 r[1] = p[1];
@@ -423,7 +423,7 @@ r[2] = s[2];
 return result;
 }
 // A horizontal segment keeps the start y and the point's x.
-if ((float)Math.Abs((double)e[1] - s[1]) < 0.001f)
+if (Math.Abs(e[1] - s[1]) < 0.001f)
 {
 r[0] = p[0];
 r[1] = s[1];
@@ -443,8 +443,7 @@ return result;
 }
 internal static bool Xor(bool x, bool y)
 {
-// Negating both inputs leaves the result the same as x ^ y.
-return !x ^ !y;
+return x ^ y;
 }
 internal static bool IntersectProp(C3Point a, C3Point b, C3Point c, C3Point d)
 {
